@@ -1,0 +1,6 @@
+namespace EvroNex {
+    
+    
+    public partial class App : System.Windows.Application {
+    }
+}

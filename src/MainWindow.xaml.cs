@@ -108,7 +108,7 @@ public partial class MainWindow : Window
         try
         {
             PlayBtn.Visibility = Visibility.Collapsed;
-            var cfg = new UpdaterConfig { ManifestUrl = _cfg.ManifestUrl, InstallRoot = _root };
+            var cfg = new UpdaterConfig { ManifestUrl = _cfg.ManifestUrl, InstallRoot = _root, LauncherExe = _cfg.LauncherExe };
             var progress = new Progress<UpdateProgress>(OnProgress);
             var result = await _engine.RunAsync(cfg, _root, progress);
             _manifest = result.Manifest;

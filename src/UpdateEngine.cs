@@ -37,7 +37,7 @@ public class UpdateEngine
 
         long total = pending.Sum(f => f.Size), done = 0;
         var sw = Stopwatch.StartNew();
-        var lastReport = TimeSpan.MinValue;
+        long lastReportMs = -1000;
         var buffer = new byte[81920];
         var baseUri = new Uri(cfg.ManifestUrl);
         for (int i = 0; i < pending.Count; i++)
@@ -56,8 +56,8 @@ public class UpdateEngine
                 {
                     await fs.WriteAsync(buffer.AsMemory(0, n));
                     done += n;
-                    if (sw.Elapsed - lastReport < TimeSpan.FromMilliseconds(200)) continue;
-                    lastReport = sw.Elapsed;
+                    if (sw.ElapsedMilliseconds - lastReportMs < 200) continue;
+                    lastReportMs = sw.ElapsedMilliseconds;
                     double speed = done / Math.Max(sw.Elapsed.TotalSeconds, 0.001);
                     progress.Report(new UpdateProgress
                     {

@@ -37,7 +37,7 @@ public class UpdateEngine
 
         long total = pending.Sum(f => f.Size), done = 0;
         var sw = Stopwatch.StartNew();
-        long lastReportMs = -1000;
+        long lastReportMs = 0;
         var buffer = new byte[81920];
         var baseUri = new Uri(cfg.ManifestUrl);
         for (int i = 0; i < pending.Count; i++)

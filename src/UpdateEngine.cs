@@ -32,7 +32,7 @@ public class UpdateEngine
             var f = manifest.Files[i];
             progress.Report(new UpdateProgress { Status = "Verificando archivos…", Detail = f.Path, Percent = 100.0 * i / manifest.Files.Count });
             string local = LocalPath(root, f.Path);
-            if (!File.Exists(local) || new FileInfo(local).Length != f.Size || !await HashMatchesAsync(local, f)) pending.Add(f);
+            if (!File.Exists(local) || new FileInfo(local).Length != f.Size || !HashMatches(await HashFileAsync(local), f)) pending.Add(f);
         }
 
         long total = pending.Sum(f => f.Size), done = 0;
@@ -51,10 +51,12 @@ public class UpdateEngine
                     throw new Exception($"No se pudo descargar {f.Path} (HTTP {(int)resp.StatusCode}).");
                 using var src = await resp.Content.ReadAsStreamAsync();
                 using var fs = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None);
+                using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
                 int n;
                 while ((n = await src.ReadAsync(buffer)) > 0)
                 {
                     await fs.WriteAsync(buffer.AsMemory(0, n));
+                    sha.AppendData(buffer, 0, n);
                     done += n;
                     if (sw.ElapsedMilliseconds - lastReportMs < 200) continue;
                     lastReportMs = sw.ElapsedMilliseconds;
@@ -68,9 +70,9 @@ public class UpdateEngine
                         Eta = "Quedan " + TimeSpan.FromSeconds(Math.Ceiling(Math.Max(0, total - done) / speed)).ToString(@"hh\:mm\:ss"),
                     });
                 }
+                if (!HashMatches(sha.GetHashAndReset(), f))
+                    throw new Exception($"El archivo {f.Path} llegó dañado (SHA-256 distinto del manifiesto).");
             }
-            if (!await HashMatchesAsync(dest, f))
-                throw new Exception($"El archivo {f.Path} llegó dañado (SHA-256 distinto del manifiesto).");
         }
 
         progress.Report(new UpdateProgress { Status = "¡Todo actualizado!", Percent = 100 });
@@ -97,10 +99,12 @@ public class UpdateEngine
     static string LocalPath(string root, string relative) =>
         Path.Combine(root, relative.Replace('/', Path.DirectorySeparatorChar));
 
-    static async Task<bool> HashMatchesAsync(string path, ManifestFile f)
+    static async Task<byte[]> HashFileAsync(string path)
     {
         using var fs = File.OpenRead(path);
-        byte[] hash = await SHA256.HashDataAsync(fs);
-        return Convert.ToHexString(hash).Equals(f.Sha256, StringComparison.OrdinalIgnoreCase);
+        return await SHA256.HashDataAsync(fs);
     }
+
+    static bool HashMatches(byte[] hash, ManifestFile f) =>
+        Convert.ToHexString(hash).Equals(f.Sha256, StringComparison.OrdinalIgnoreCase);
 }

@@ -13,9 +13,7 @@ public class UpdateEngineTests : IDisposable
     readonly Progress _progress = new();
 
     static readonly byte[] Exe = Encoding.UTF8.GetBytes("game exe");
-    static readonly byte[] Common = new byte[200_000];
-
-    public UpdateEngineTests() => Random.Shared.NextBytes(Common);
+    readonly byte[] Common = RandomNumberGenerator.GetBytes(200_000);
 
     public void Dispose()
     {

@@ -45,34 +45,32 @@ public class UpdateEngine
             var f = pending[i];
             string dest = LocalPath(root, f.Path);
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
-            using (var resp = await Http.GetAsync(new Uri(baseUri, f.Path), HttpCompletionOption.ResponseHeadersRead))
+            using var resp = await Http.GetAsync(new Uri(baseUri, f.Path), HttpCompletionOption.ResponseHeadersRead);
+            if (!resp.IsSuccessStatusCode)
+                throw new Exception($"No se pudo descargar {f.Path} (HTTP {(int)resp.StatusCode}).");
+            using var src = await resp.Content.ReadAsStreamAsync();
+            using var fs = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None);
+            using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
+            int n;
+            while ((n = await src.ReadAsync(buffer)) > 0)
             {
-                if (!resp.IsSuccessStatusCode)
-                    throw new Exception($"No se pudo descargar {f.Path} (HTTP {(int)resp.StatusCode}).");
-                using var src = await resp.Content.ReadAsStreamAsync();
-                using var fs = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None);
-                using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
-                int n;
-                while ((n = await src.ReadAsync(buffer)) > 0)
+                await fs.WriteAsync(buffer.AsMemory(0, n));
+                sha.AppendData(buffer, 0, n);
+                done += n;
+                if (sw.ElapsedMilliseconds - lastReportMs < 200) continue;
+                lastReportMs = sw.ElapsedMilliseconds;
+                double speed = done / Math.Max(sw.Elapsed.TotalSeconds, 0.001);
+                progress.Report(new UpdateProgress
                 {
-                    await fs.WriteAsync(buffer.AsMemory(0, n));
-                    sha.AppendData(buffer, 0, n);
-                    done += n;
-                    if (sw.ElapsedMilliseconds - lastReportMs < 200) continue;
-                    lastReportMs = sw.ElapsedMilliseconds;
-                    double speed = done / Math.Max(sw.Elapsed.TotalSeconds, 0.001);
-                    progress.Report(new UpdateProgress
-                    {
-                        Status = "Descargando archivos…",
-                        Detail = $"{f.Path} ({i + 1}/{pending.Count})",
-                        Percent = total > 0 ? 100.0 * done / total : 100,
-                        Speed = FormatBytes((long)speed) + "/s",
-                        Eta = "Quedan " + TimeSpan.FromSeconds(Math.Ceiling(Math.Max(0, total - done) / speed)).ToString(@"hh\:mm\:ss"),
-                    });
-                }
-                if (!HashMatches(sha.GetHashAndReset(), f))
-                    throw new Exception($"El archivo {f.Path} llegó dañado (SHA-256 distinto del manifiesto).");
+                    Status = "Descargando archivos…",
+                    Detail = $"{f.Path} ({i + 1}/{pending.Count})",
+                    Percent = total > 0 ? 100.0 * done / total : 100,
+                    Speed = FormatBytes((long)speed) + "/s",
+                    Eta = "Quedan " + TimeSpan.FromSeconds(Math.Ceiling(Math.Max(0, total - done) / speed)).ToString(@"hh\:mm\:ss"),
+                });
             }
+            if (!HashMatches(sha.GetHashAndReset(), f))
+                throw new Exception($"El archivo {f.Path} llegó dañado (SHA-256 distinto del manifiesto).");
         }
 
         progress.Report(new UpdateProgress { Status = "¡Todo actualizado!", Percent = 100 });

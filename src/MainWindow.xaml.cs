@@ -32,9 +32,14 @@ public partial class MainWindow : Window
             {
                 _root = autoDir;
                 PathBox.Text = autoDir;
+                try { Directory.CreateDirectory(_root); }
+                catch (Exception ex)
+                {
+                    MessageBox.Show($"No se pudo crear la carpeta:\n{ex.Message}", "BriroNia", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
                 SetupPanel.Visibility = Visibility.Collapsed;
                 ProgressPanel.Visibility = Visibility.Visible;
-                Directory.CreateDirectory(_root);
                 await InstallAsync();
             }
             else
@@ -220,6 +225,7 @@ public partial class MainWindow : Window
     async Task<string> TryDownloadUpdaterAsync(string root)
     {
         string dest = Path.Combine(root, "BriroNia-Updater.exe");
+        string part = dest + ".part";
         if (string.IsNullOrWhiteSpace(_cfg.UpdaterUrl)) return dest;
         try
         {
@@ -228,8 +234,10 @@ public partial class MainWindow : Window
             using var resp = await Http.GetAsync(_cfg.UpdaterUrl, HttpCompletionOption.ResponseHeadersRead);
             if (!resp.IsSuccessStatusCode) return dest;
             using var src = await resp.Content.ReadAsStreamAsync();
-            using var fs = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None);
-            await src.CopyToAsync(fs);
+            // Se descarga a un .part y solo una copia completa reemplaza al exe.
+            using (var fs = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None))
+                await src.CopyToAsync(fs);
+            File.Move(part, dest, true);
 
             // updater.config.json: el updater usará el manifiesto de /updates.
             string cfgJson = "{\n"
@@ -240,7 +248,7 @@ public partial class MainWindow : Window
                 + "}\n";
             TryWrite(Path.Combine(root, "updater.config.json"), cfgJson);
         }
-        catch { }
+        catch { try { File.Delete(part); } catch { } }
         return dest;
     }
 }

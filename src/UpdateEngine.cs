@@ -43,13 +43,13 @@ public class UpdateEngine
         for (int i = 0; i < pending.Count; i++)
         {
             var f = pending[i];
-            string dest = LocalPath(root, f.Path);
+            string dest = LocalPath(root, f.Path), part = dest + ".part";
             Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
             using var resp = await Http.GetAsync(new Uri(baseUri, f.Path), HttpCompletionOption.ResponseHeadersRead);
             if (!resp.IsSuccessStatusCode)
                 throw new Exception($"No se pudo descargar {f.Path} (HTTP {(int)resp.StatusCode}).");
             using var src = await resp.Content.ReadAsStreamAsync();
-            using var fs = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None);
+            using var fs = new FileStream(part, FileMode.Create, FileAccess.Write, FileShare.None);
             using var sha = IncrementalHash.CreateHash(HashAlgorithmName.SHA256);
             int n;
             while ((n = await src.ReadAsync(buffer)) > 0)
@@ -69,8 +69,10 @@ public class UpdateEngine
                     Eta = "Quedan " + TimeSpan.FromSeconds(Math.Ceiling(Math.Max(0, total - done) / speed)).ToString(@"hh\:mm\:ss"),
                 });
             }
+            fs.Dispose();
             if (!HashMatches(sha.GetHashAndReset(), f))
                 throw new Exception($"El archivo {f.Path} llegó dañado (SHA-256 distinto del manifiesto).");
+            File.Move(part, dest, true);
         }
 
         progress.Report(new UpdateProgress { Status = "¡Todo actualizado!", Percent = 100 });

@@ -79,6 +79,7 @@ public class UpdateEngineTests : IDisposable
         _server.Files["updates/Data/common.dat"] = new byte[Common.Length];
         var ex = await Assert.ThrowsAnyAsync<Exception>(() => new UpdateEngine().RunAsync(cfg, _root, _progress));
         Assert.Contains("Data/common.dat", ex.Message);
+        Assert.False(File.Exists(Path.Combine(_root, "Data", "common.dat")));
     }
 
     [Fact]
